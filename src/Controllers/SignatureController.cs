@@ -40,7 +40,7 @@ namespace minimalist_oauth_rp.Controllers
             }
             catch (WebException err)
             {
-                return RedirectToAction("Http400", "Errors", new RouteValueDictionary(new { err.Message, err.InnerException }));
+                return RedirectToAction("Http400", "Errors", new RouteValueDictionary(new { error = err.Message, error_description = err.InnerException }));
             }
 
             string trustedxwebservicesurl = WebConfigurationManager.AppSettings["trustedxResourcesBaseUri"];
@@ -104,7 +104,7 @@ namespace minimalist_oauth_rp.Controllers
             }
             catch (WebException err)
             {
-                return RedirectToAction("Http400", "Errors", new RouteValueDictionary(new { err.Message, err.InnerException }));
+                return RedirectToAction("Http400", "Errors", new RouteValueDictionary(new { error = err.Message, error_description = err.InnerException }));
             }
 
             ViewData["pdfFileName"] = localFilename;
@@ -237,6 +237,7 @@ namespace minimalist_oauth_rp.Controllers
             signatureRequest.ui_locales = new List<string>();
             signatureRequest.ui_locales.Add("es_ES");
             signatureRequest.finish_callback_url = redirectUri;
+            signatureRequest.labels = labels;
 
             return signatureRequest;
         }
@@ -285,7 +286,7 @@ namespace minimalist_oauth_rp.Controllers
             }
             catch (WebException err)
             {
-                return RedirectToAction("Http400", "Errors", new RouteValueDictionary(new { err.Message, err.InnerException }));
+                return RedirectToAction("Http400", "Errors", new RouteValueDictionary(new { error = err.Message, error_description = err.InnerException }));
             }
 
             List<UploadFile> documentsToSign = new List<UploadFile>();
@@ -376,7 +377,7 @@ namespace minimalist_oauth_rp.Controllers
                 {
                     // A failed download goes to the error page at once. Files already saved in
                     // earlier passes stay on disk.
-                    return RedirectToAction("Http400", "Errors", new RouteValueDictionary(new { err.Message, err.InnerException }));
+                    return RedirectToAction("Http400", "Errors", new RouteValueDictionary(new { error = err.Message, error_description = err.InnerException }));
                 }
                 
             }

@@ -20,6 +20,8 @@ namespace minimalist_oauth_rp.Models
         public Timestamp timestamp { get; set; }
         [DataMember(EmitDefaultValue = false)]
         public string finish_callback_url { get; set; }
+        [DataMember(EmitDefaultValue = false)]
+        public List<List<string>> labels { get; set; }
     }
 
     [DataContract]

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="minimalist_oauth_rp.MvcApplication" Language="C#" %>

@@ -194,13 +194,13 @@ app.MapPost(esign + "/signer_processes", async (HttpRequest request) =>
         else
         {
             proceso = await JsonNode.ParseAsync(request.Body);
-            foreach (JsonNode documento in proceso["documents"].AsArray())
+            foreach (JsonNode documento in proceso?["documents"] as JsonArray ?? new JsonArray())
             {
-                ids.Add((string)documento["id"]);
+                ids.Add((string)documento?["id"]);
             }
         }
     }
-    catch (Exception e) when (e is JsonException || e is NullReferenceException || e is InvalidOperationException)
+    catch (Exception e) when (e is JsonException || e is InvalidOperationException)
     {
         return Results.BadRequest(new { error = "invalid process" });
     }
@@ -210,11 +210,11 @@ app.MapPost(esign + "/signer_processes", async (HttpRequest request) =>
     }
     string idProceso = Nuevo();
     string tarea = Nuevo();
-    procesos[idProceso] = new Proceso((string)proceso["finish_callback_url"], ids, tarea);
+    procesos[idProceso] = new Proceso((string)proceso?["finish_callback_url"], ids, tarea);
     string raiz = Base(request);
     return Results.Json(new
     {
-        process_type = (string)proceso["process_type"],
+        process_type = (string)proceso?["process_type"],
         id = idProceso,
         self = raiz + "/signer_processes/" + idProceso,
         tasks = new { pending = new[] { new { type = "sign", id = tarea, url = raiz + "/tasks/" + tarea } } },

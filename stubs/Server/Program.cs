@@ -49,6 +49,18 @@ bool ClienteValido(HttpRequest request)
     }
 }
 
+// Keeps the bytes of an uploaded document under a new id.
+async Task<string> Guardar(IFormFile documento)
+{
+    string id = Nuevo();
+    using (var memoria = new MemoryStream())
+    {
+        await documento.CopyToAsync(memoria);
+        documentos[id] = memoria.ToArray();
+    }
+    return id;
+}
+
 IResult ErrorOAuth(string error, string descripcion) =>
     Results.Json(new { error, error_description = descripcion }, statusCode: 400);
 
@@ -154,13 +166,7 @@ app.MapPost(esign + "/documents", async (HttpRequest request) =>
     {
         return Results.BadRequest(new { error = "missing document" });
     }
-    string id = Nuevo();
-    using (var memoria = new MemoryStream())
-    {
-        await documento.CopyToAsync(memoria);
-        documentos[id] = memoria.ToArray();
-    }
-    return Results.Json(new { id }, statusCode: 201);
+    return Results.Json(new { id = await Guardar(documento) }, statusCode: 201);
 });
 
 // Takes the process as a JSON body naming uploaded documents, or as multipart with "process"
@@ -184,12 +190,7 @@ app.MapPost(esign + "/signer_processes", async (HttpRequest request) =>
             {
                 return Results.BadRequest(new { error = "missing document" });
             }
-            using (var memoria = new MemoryStream())
-            {
-                await documento.CopyToAsync(memoria);
-                ids.Add(Nuevo());
-                documentos[ids[0]] = memoria.ToArray();
-            }
+            ids.Add(await Guardar(documento));
         }
         else
         {

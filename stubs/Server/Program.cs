@@ -17,6 +17,7 @@ string clientSecret = app.Configuration["ClientSecret"];
 var codigos = new ConcurrentDictionary<string, Codigo>();
 var tokens = new ConcurrentDictionary<string, Usuario>();
 var documentos = new ConcurrentDictionary<string, byte[]>();
+// Signer processes by the id of their pending task, which is what the signer's page is given.
 var procesos = new ConcurrentDictionary<string, Proceso>();
 
 string Nuevo() => Guid.NewGuid().ToString("N");
@@ -211,7 +212,7 @@ app.MapPost(esign + "/signer_processes", async (HttpRequest request) =>
     }
     string idProceso = Nuevo();
     string tarea = Nuevo();
-    procesos[idProceso] = new Proceso((string)proceso?["finish_callback_url"], ids, tarea);
+    procesos[tarea] = new Proceso((string)proceso?["finish_callback_url"], ids);
     string raiz = Base(request);
     return Results.Json(new
     {
@@ -226,8 +227,7 @@ app.MapPost(esign + "/signer_processes", async (HttpRequest request) =>
 // Stands for the signer's page, which the browser opens: the process is done at once.
 app.MapGet(esign + "/tasks/{tarea}", (string tarea) =>
 {
-    Proceso proceso = procesos.Values.FirstOrDefault(p => p.Tarea == tarea);
-    if (proceso == null)
+    if (!procesos.TryGetValue(tarea, out Proceso proceso))
     {
         return Results.NotFound();
     }
@@ -260,15 +260,13 @@ record Codigo(Usuario Usuario, string RedirectUri);
 
 class Proceso
 {
-    public Proceso(string finishCallbackUrl, List<string> documentos, string tarea)
+    public Proceso(string finishCallbackUrl, List<string> documentos)
     {
         this.FinishCallbackUrl = finishCallbackUrl;
         this.Documentos = documentos;
-        this.Tarea = tarea;
     }
 
     public string FinishCallbackUrl { get; }
     public List<string> Documentos { get; }
-    public string Tarea { get; }
     public bool Terminado { get; set; }
 }

@@ -33,6 +33,9 @@ namespace minimalist_oauth_rp.Tests
             var (otroState, _) = await navegador.Get("/Authentication/OauthCallback?state=otro&code=x");
             Assert.Equal(HttpStatusCode.BadRequest, otroState.StatusCode);
 
+            var (sinSesion, _) = await new Navegador().Get("/Authentication/OauthCallback?error=access_denied");
+            Assert.Equal(HttpStatusCode.BadRequest, sinSesion.StatusCode);
+
             var (cancelado, _) = await navegador.EnviarLogin(html, pagina.RequestMessage.RequestUri, "", "cancel");
             Assert.Equal(HttpStatusCode.OK, cancelado.StatusCode);
             Assert.Equal(Navegador.App + "/", cancelado.RequestMessage.RequestUri.ToString());

@@ -73,9 +73,9 @@ namespace minimalist_oauth_rp.Controllers
 
         public ActionResult OauthCallback(string code, string state, string error, string error_description)
         {
-            // The state must equal the value stored by OAuthStart. Otherwise the request stops
-            // before any token exchange.
-            if (this.sesion != state)
+            // The state must equal the value stored by OAuthStart. Otherwise, or with no stored
+            // state, the request stops before any token exchange.
+            if (this.sesion == null || this.sesion != state)
             {
                 return this.RedirectToAction("Http400", "Errors");
             }

@@ -57,10 +57,12 @@ namespace minimalist_oauth_rp.Models
                 var result = httpClient.PostAsync(documentsUrl, multipartContent);
                 var response = result.Result.Content.ReadAsStringAsync();
                 string responseText = response.Result;
+                result.Result.Dispose();
                 // The key is the server id and the value is the file name. Order follows
                 // filesToSign.
                 idList.Add(new KeyValuePair<string, string>(this.ObtenerId(responseText), file.FileName));
             }
+            httpClient.Dispose();
             return idList;
         }
 
@@ -146,6 +148,8 @@ namespace minimalist_oauth_rp.Models
         internal string IniciarProcesoFirma(String jsonInput, string accessToken)
         {
             WebClient client = new WebClient();
+            // The JSON is sent in UTF-8, not in the system's code page.
+            client.Encoding = Encoding.UTF8;
             client.Headers.Add(HttpRequestHeader.Authorization, "Bearer " + accessToken);
             client.Headers.Add(HttpRequestHeader.ContentType, "application/json");
             // UploadString sends a POST. A non-success status surfaces as a WebException.
@@ -155,11 +159,13 @@ namespace minimalist_oauth_rp.Models
 
         internal HttpStatusCode DeleteMethod(string accessToken, string url)
         {
-            HttpClient httpClient = new HttpClient();
-            httpClient.DefaultRequestHeaders.Add("Authorization", "Bearer " + accessToken);
-            // Error statuses are returned, not thrown. Only transport failures raise an exception.
-            var result = httpClient.DeleteAsync(url);
-            return result.Result.StatusCode;
+            using (HttpClient httpClient = new HttpClient())
+            {
+                httpClient.DefaultRequestHeaders.Add("Authorization", "Bearer " + accessToken);
+                // Error statuses are returned, not thrown. Only transport failures raise an exception.
+                var result = httpClient.DeleteAsync(url);
+                return result.Result.StatusCode;
+            }
         }
     }
 }

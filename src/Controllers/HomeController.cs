@@ -19,9 +19,7 @@ namespace minimalist_oauth_rp.Controllers
             foreach (SecurityProtocolType sp in Enum.GetValues(typeof(SecurityProtocolType)))
             {
                 Console.WriteLine(sp.GetHashCode());
-                // 3072 is the value of SecurityProtocolType.Tls12. Matching by number also works
-                // where the runtime does not expose the name.
-                if (sp.GetHashCode() == 3072)
+                if (sp == SecurityProtocolType.Tls12)
                 {
                     tls12Supported = true;
                 }

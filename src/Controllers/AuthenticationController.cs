@@ -17,17 +17,17 @@ namespace minimalist_oauth_rp.Controllers
     public class AuthenticationController : Controller
     {
         private Uri hostname;
-        private string sesion;
+        private string previousState;
 
         /// <summary>
         /// Reads the state saved by OAuthStart before any action runs. With an empty session,
-        /// sesion stays null.
+        /// previousState stays null.
         /// </summary>
         protected override void Initialize(RequestContext requestContext)
         {
             if (requestContext.HttpContext.Session.Keys.Count > 0)
             {
-                this.sesion = (string)requestContext.HttpContext.Session["previousState"];
+                this.previousState = (string)requestContext.HttpContext.Session["previousState"];
             }
             this.hostname = requestContext.HttpContext.Request.Url;
             base.Initialize(requestContext);
@@ -75,7 +75,7 @@ namespace minimalist_oauth_rp.Controllers
         {
             // The state must equal the value stored by OAuthStart. Otherwise, or with no stored
             // state, the request stops before any token exchange.
-            if (this.sesion == null || this.sesion != state)
+            if (this.previousState == null || this.previousState != state)
             {
                 return this.RedirectToAction("Http400", "Errors");
             }
@@ -150,8 +150,8 @@ namespace minimalist_oauth_rp.Controllers
                 }
 
                 var ms = new MemoryStream(Encoding.UTF8.GetBytes(jsonUserInfoResponsePrettyPrint));
-                var deseriazer = new DataContractJsonSerializer(typeof(UserInfo));
-                var userinfo = (UserInfo)deseriazer.ReadObject(ms);
+                var deserializer = new DataContractJsonSerializer(typeof(UserInfo));
+                var userinfo = (UserInfo)deserializer.ReadObject(ms);
 
 
                 ViewData["accessToken"] = accessToken.access_token;

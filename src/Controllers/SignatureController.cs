@@ -93,10 +93,10 @@ namespace minimalist_oauth_rp.Controllers
             WebClient client = new WebClient();
             client.Headers.Set("Authorization", "Bearer " + accessToken);
 
-            string pdfFileNameWithSignature = WebConfigurationManager.AppSettings["pdfFileName"];
+            string pdfFileName = WebConfigurationManager.AppSettings["pdfFileName"];
             // The signed copy is saved next to the source file with a "signed_" prefix. Example:
             // "doc.pdf" becomes ~/Files/signed_doc.pdf, and each run overwrites the previous one.
-            string localFilename = Server.MapPath("~/Files/signed_" + pdfFileNameWithSignature);
+            string localFilename = Server.MapPath("~/Files/signed_" + pdfFileName);
 
             try
             {
@@ -270,9 +270,9 @@ namespace minimalist_oauth_rp.Controllers
             // The body is decoded with the system default code page and then re-encoded as UTF-16.
             // DataContractJsonSerializer detects that encoding when it reads the stream.
             string responsebody = Encoding.Default.GetString(responsebytes);
-            MemoryStream stream1 = new MemoryStream(Encoding.Unicode.GetBytes(responsebody));
+            MemoryStream stream = new MemoryStream(Encoding.Unicode.GetBytes(responsebody));
             DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(OauthAccessToken));
-            OauthAccessToken resultObject = (OauthAccessToken)serializer.ReadObject(stream1);
+            OauthAccessToken resultObject = (OauthAccessToken)serializer.ReadObject(stream);
             return resultObject.access_token;
         }
 
@@ -329,9 +329,9 @@ namespace minimalist_oauth_rp.Controllers
             signerRequestJsonString = signManager.ActualizarRedirectUri(signerRequestJsonString);
 
             // Iniciamos el proceso de firma
-            string respuestaTokenPath = signManager.IniciarProcesoFirma(signerRequestJsonString, accessToken);
+            string respuestaProcesoFirma = signManager.IniciarProcesoFirma(signerRequestJsonString, accessToken);
 
-            InicioProcesoFirmaResponse inicioProcesoFirmaResponse = signManager.ObtenerUrlsFirma(respuestaTokenPath);
+            InicioProcesoFirmaResponse inicioProcesoFirmaResponse = signManager.ObtenerUrlsFirma(respuestaProcesoFirma);
 
             // The pair list and the response are stored as objects in session.
             // DocumentsSignatureEnd reads them back under the same keys to match each downloaded
@@ -355,17 +355,17 @@ namespace minimalist_oauth_rp.Controllers
 
             foreach (var content in inicioProcesoFirmaResponse.DocumentsContent)
             {
-                string idOfContent;
+                string fileName;
                 try
                 {
                     // The matching pair is the first one whose id occurs inside the content URL.
                     // With no match, First throws InvalidOperationException, which the
                     // WebException catch does not handle.
-                    idOfContent = (from x in idNameList
-                                   where content.Contains(x.Key)
-                                   select x.Value).First();
+                    fileName = (from x in idNameList
+                                where content.Contains(x.Key)
+                                select x.Value).First();
 
-                    string localFilename = Server.MapPath("~/Files/signed_" + idOfContent);
+                    string localFilename = Server.MapPath("~/Files/signed_" + fileName);
 
                     client.DownloadFile(content, localFilename);
 

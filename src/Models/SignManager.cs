@@ -41,16 +41,16 @@ namespace minimalist_oauth_rp.Models
 
             foreach (UploadFile file in filesToSign)
             {
-                var imageContent = new ByteArrayContent(file.FileToSign);
-                imageContent.Headers.ContentType = MediaTypeHeaderValue.Parse(mimeType);
+                var documentContent = new ByteArrayContent(file.FileToSign);
+                documentContent.Headers.ContentType = MediaTypeHeaderValue.Parse(mimeType);
 
                 // Each document is sent with an empty JSON array as its "signers" part.
-                var contentIdClaimedNames = new StringContent("[]", Encoding.UTF8, "application/json");
+                var signersContent = new StringContent("[]", Encoding.UTF8, "application/json");
                 // The part names are passed with their quotes so the Content-Disposition names
                 // come out quoted.
                 var multipartContent = new MultipartFormDataContent {
-                    { contentIdClaimedNames, "\"signers\"" },
-                    { imageContent, "\"document\"", file.FileName }
+                    { signersContent, "\"signers\"" },
+                    { documentContent, "\"document\"", file.FileName }
                 };
                 // .Result blocks until the upload ends. The status is not checked, so a body that
                 // is not JSON makes ObtenerId throw.

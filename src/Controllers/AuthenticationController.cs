@@ -65,9 +65,7 @@ namespace minimalist_oauth_rp.Controllers
             // state survive.
             uriBuilder.Query = query.ToString();
 
-            string uri = uriBuilder.ToString();
-
-            return this.Redirect(uri);
+            return this.Redirect(uriBuilder.ToString());
 
         }
 
@@ -180,8 +178,7 @@ namespace minimalist_oauth_rp.Controllers
                 byte[] buffer = new byte[16];
                 random.GetBytes(buffer);
 
-                var base64 = Convert.ToBase64String(buffer);
-                return base64;
+                return Convert.ToBase64String(buffer);
             }
         }
 

@@ -212,7 +212,7 @@ namespace minimalist_oauth_rp.Controllers
             signatureRequest.signer.parameters.signature_field.location.rectangle.width = 90;
             signatureRequest.signer.parameters.signature_field.appearance = new Appearance();
             signatureRequest.signer.parameters.signature_field.appearance.signature_details = new SignatureDetails();
-            signatureRequest.signer.parameters.signature_field.appearance.signature_details.details = new List<global::minimalist_oauth_rp.Models.Detail>();
+            signatureRequest.signer.parameters.signature_field.appearance.signature_details.details = new List<Detail>();
             // The details are added in this order, which is the order passed for the lines shown
             // in the signature box.
             Detail detailText = new Detail();
@@ -245,9 +245,7 @@ namespace minimalist_oauth_rp.Controllers
         private SignatureResponse tratarRespuesta(Stream respuesta)
         {
             DataContractJsonSerializer jsonSerializer = new DataContractJsonSerializer(typeof(SignatureResponse));
-            SignatureResponse jsonResponse = (SignatureResponse)jsonSerializer.ReadObject(respuesta);
-
-            return jsonResponse;
+            return (SignatureResponse)jsonSerializer.ReadObject(respuesta);
         }
 
         private string getAccessToken()
@@ -348,7 +346,7 @@ namespace minimalist_oauth_rp.Controllers
             string status = Request.QueryString.Get("status");
 
             WebClient client = new WebClient();
-            client.Headers.Set("Authorization", "Bearer " + (string)Session["applicationAccessToken"]);
+            client.Headers.Set("Authorization", "Bearer " + Session["applicationAccessToken"]);
 
             List<KeyValuePair<string, string>> idNameList = Session["idNameList"] as List<KeyValuePair<string, string>>;
             InicioProcesoFirmaResponse inicioProcesoFirmaResponse = Session["inicioProcesoFirmaResponse"] as InicioProcesoFirmaResponse;

@@ -55,8 +55,7 @@ namespace minimalist_oauth_rp.Models
                 // .Result blocks until the upload ends. The status is not checked, so a body that
                 // is not JSON makes ObtenerId throw.
                 var result = httpClient.PostAsync(documentsUrl, multipartContent);
-                var response = result.Result.Content.ReadAsStringAsync();
-                string responseText = response.Result;
+                string responseText = result.Result.Content.ReadAsStringAsync().Result;
                 result.Result.Dispose();
                 // The key is the server id and the value is the file name. Order follows
                 // filesToSign.
@@ -111,14 +110,12 @@ namespace minimalist_oauth_rp.Models
         {
             InicioProcesoFirmaResponse inicioProcesoFirmaResponse = new InicioProcesoFirmaResponse();
             JObject jsonObject = JObject.Parse(jsonFirma);
-            JToken documents = jsonObject["documents"];
-
 
             inicioProcesoFirmaResponse.SignedId = jsonObject["id"].ToString();
             inicioProcesoFirmaResponse.UrlSignatureProcess = jsonObject["self"].ToString();
             // Only the first pending task is used. If there is none, SelectToken returns null and
             // ToString throws.
-            inicioProcesoFirmaResponse.UrlUserRedirectAuthorization = (jsonObject.SelectToken("tasks.pending[0].url")).ToString();
+            inicioProcesoFirmaResponse.UrlUserRedirectAuthorization = jsonObject.SelectToken("tasks.pending[0].url").ToString();
             inicioProcesoFirmaResponse.DocumentsContent = new List<string>();
             inicioProcesoFirmaResponse.DocumentsUrl = new List<string>();
             // Every document needs both "content" and "url", or indexing returns null and ToString
@@ -140,8 +137,7 @@ namespace minimalist_oauth_rp.Models
         {
             JObject jsonObject = JObject.Parse(jsonRespuesta);
             // A response without "id" makes ToString throw a NullReferenceException.
-            string id = jsonObject["id"].ToString();
-            return id;
+            return jsonObject["id"].ToString();
         }
 
         /* Petición al servidor para forzar la fase de autorización del firmante a través de su OP */
@@ -153,8 +149,7 @@ namespace minimalist_oauth_rp.Models
             client.Headers.Add(HttpRequestHeader.Authorization, "Bearer " + accessToken);
             client.Headers.Add(HttpRequestHeader.ContentType, "application/json");
             // UploadString sends a POST. A non-success status surfaces as a WebException.
-            string jsonRespuesta = client.UploadString(processesUrl, jsonInput);
-            return jsonRespuesta;
+            return client.UploadString(processesUrl, jsonInput);
         }
 
         internal HttpStatusCode DeleteMethod(string accessToken, string url)
@@ -163,8 +158,7 @@ namespace minimalist_oauth_rp.Models
             {
                 httpClient.DefaultRequestHeaders.Add("Authorization", "Bearer " + accessToken);
                 // Error statuses are returned, not thrown. Only transport failures raise an exception.
-                var result = httpClient.DeleteAsync(url);
-                return result.Result.StatusCode;
+                return httpClient.DeleteAsync(url).Result.StatusCode;
             }
         }
     }
